@@ -10,10 +10,11 @@ using System.Xml.Linq;
 using System.Reflection;
 using TvLibrary.Log;
 using StreamTv2.PluginsProvider;
+using TvEngine;
 
 namespace StreamTv2
 {
-  public class SmallWebServer : IDisposable
+  public class SmallWebServer : IDisposable, ITvServerPlugin
   {
     #region Fields
     HttpListener listener = null;
