@@ -21,16 +21,13 @@ namespace TvDatabase
     /// </summary>
     public Setting GetSetting(string tagName, string defaultValue)
     {
-      lock (settings)
+      Setting setting;
+      if (!settings.TryGetValue(tagName, out setting))
       {
-        Setting setting;
-        if (!settings.TryGetValue(tagName, out setting))
-        {
-          setting = new Setting { Value = defaultValue };
-          settings.Add(tagName, setting);
-        }
-        return setting;
+        setting = new Setting { Value = defaultValue };
+        settings.Add(tagName, setting);
       }
+      return setting;
     }
     #endregion
   }
