@@ -50,7 +50,7 @@ namespace StreamTv2
           (from items in localFile.Descendants("option") select new Tuple<string, string, bool>(items.Attribute("name").Value, items.Value, bool.Parse(items.Attribute("changeable").Value))).ToList();
         foreach (Tuple<string, string, bool> option in fileOptiopns)
         {
-          if (option.Item3)
+          if (!option.Item3)
           {
             if (query.AllKeys.Contains(option.Item1))
               query.Set(option.Item1, option.Item2);

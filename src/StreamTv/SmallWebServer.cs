@@ -58,16 +58,33 @@ namespace StreamTv2
     private void ConnectionRecieved(IAsyncResult ar)
     {
       HttpListener listener = ar.AsyncState as HttpListener;
-      HttpListenerContext context = listener.EndGetContext(ar);
-
-      if (listener.IsListening)
+      HttpListenerContext context = null;
+      try
       {
-        listener.BeginGetContext(new AsyncCallback(ConnectionRecieved), ar.AsyncState);
+        context = listener.EndGetContext(ar);
+      }
+      catch (Exception)
+      {
+        //Listener stopped or connection lost
       }
 
-      if (context != null)
+      try
       {
-        ProcessClient(context);
+        if (listener.IsListening)
+        {
+          listener.BeginGetContext(new AsyncCallback(ConnectionRecieved), ar.AsyncState);
+        }
+
+        if (context != null)
+        {
+          ProcessClient(context);
+        }
+      }
+      catch (Exception)
+      {
+        //Request failed, answer it if still possible
+        try { HttpResponses.InternalServerError(ref context); }
+        catch (Exception) { }
       }
     }
     #endregion
@@ -163,11 +180,13 @@ namespace StreamTv2
         if (reader.ReadLine() == "<?xml version=\"1.0\" encoding=\"utf-8\" ?>")
         {
           //Its a module request
-          XDocument file = XDocument.Load(filePhysicalPath);
+          XDocument file = null;
+          try { file = XDocument.Load(filePhysicalPath); }
+          catch (Exception) { }
           RequestDetails details = new RequestDetails(queries, file, context.Request.Url.Host, context.Request.Url.Port);
 
           //Check if requested module exists
-          if (GlobalPluginsProvider.Instance.IsRegistered(details.ModuleName))
+          if (details.ModuleName != null && GlobalPluginsProvider.Instance.IsRegistered(details.ModuleName))
           {
             try
             {

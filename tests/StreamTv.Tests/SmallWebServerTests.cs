@@ -54,6 +54,8 @@ namespace StreamTv.Tests
       HttpWebRequest request = (HttpWebRequest)WebRequest.Create(string.Format("http://127.0.0.1:{0}/TvServer/{1}", port, path));
       request.Proxy = null;
       request.KeepAlive = false;
+      request.Timeout = 10000;
+      request.ReadWriteTimeout = 10000;
       HttpWebResponse response;
       try
       {
@@ -108,6 +110,7 @@ namespace StreamTv.Tests
       GlobalPluginsProvider.Instance.Replace("live", service);
       WriteModule("live.xml", "live",
         "<option name=\"quality\" changeable=\"true\">low</option>" +
+        "<option name=\"language\" changeable=\"true\">en</option>" +
         "<option name=\"channel\" changeable=\"false\">1</option>" +
         "<option name=\"format\" changeable=\"false\">ts</option>");
 
@@ -123,7 +126,7 @@ namespace StreamTv.Tests
       }
 
       NameValueCollection query = service.Details.Query;
-      Assert.Equal(new[] { "low", "5", "ts", "" }, new[] { query["quality"], query["channel"], query["format"], query["flag"] });
+      Assert.Equal(new[] { "high", "en", "1", "ts", "" }, new[] { query["quality"], query["language"], query["channel"], query["format"], query["flag"] });
       Assert.Equal(("127.0.0.1", port), (service.Details.HostName, service.Details.ServerPort));
       string id = service.Calls[0].Substring("Process ".Length);
       Assert.Equal(new[] { "Process " + id, "HeartBeat " + id, "HeartBeat " + id, "HeartBeat " + id, "ClientDisconnected " + id }, service.Calls);
@@ -135,6 +138,10 @@ namespace StreamTv.Tests
       GlobalPluginsProvider.Instance.Replace("failing", new TestService { ServiceName = "failing", Result = ErrorCode.InternalError });
       WriteModule("failing.xml", "failing");
       WriteModule("nobody.xml", "nobody");
+      GlobalPluginsProvider.Instance.Replace("unclosed", new TestService { ServiceName = "unclosed", FailOnDisconnect = true });
+      WriteModule("unclosed.xml", "unclosed");
+      File.WriteAllText(Path.Combine(wwwroot, "noname.xml"), "<?xml version=\"1.0\" encoding=\"utf-8\" ?>\n<channels/>\n");
+      File.WriteAllText(Path.Combine(wwwroot, "broken.xml"), "<?xml version=\"1.0\" encoding=\"utf-8\" ?>\n<module name=\"failing\">\n");
 
       SmallWebServer server = new SmallWebServer();
       server.Start(new TestController());
@@ -142,6 +149,11 @@ namespace StreamTv.Tests
       {
         Assert.Equal(HttpStatusCode.NotFound, Get("nobody.xml").status);
         Assert.Equal(HttpStatusCode.InternalServerError, Get("failing.xml").status);
+        Assert.Equal(HttpStatusCode.NotFound, Get("noname.xml").status);
+        Assert.Equal(HttpStatusCode.NotFound, Get("broken.xml").status);
+        //A service failing after its stream was sent still lets the response end
+        var unclosed = Get("unclosed.xml");
+        Assert.Equal((HttpStatusCode.OK, "controller "), (unclosed.status, unclosed.body));
       }
       finally
       {

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
@@ -16,6 +17,7 @@ namespace StreamTv.Tests
     public ErrorCode Result = ErrorCode.Successful;
     public byte[] Body;
     public bool Heartbeat;
+    public bool FailOnDisconnect;
     public int Buffer = 4096;
     public RequestDetails Details;
     public IController Controller;
@@ -60,6 +62,8 @@ namespace StreamTv.Tests
     public void ClientDisconnected(string clientId)
     {
       Calls.Add("ClientDisconnected " + clientId);
+      if (FailOnDisconnect)
+        throw new InvalidOperationException("disconnect failed");
     }
     #endregion
   }
