@@ -46,9 +46,9 @@ namespace StreamTv2
         moduleName = localFile.Element("module").Attribute("name").Value;
 
         //Get details
-        List<Tuple<string, string, bool>> fileOptiopns =
+        List<Tuple<string, string, bool>> fileOptions =
           (from items in localFile.Descendants("option") select new Tuple<string, string, bool>(items.Attribute("name").Value, items.Value, bool.Parse(items.Attribute("changeable").Value))).ToList();
-        foreach (Tuple<string, string, bool> option in fileOptiopns)
+        foreach (Tuple<string, string, bool> option in fileOptions)
         {
           if (!option.Item3)
           {
